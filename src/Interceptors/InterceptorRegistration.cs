@@ -1,0 +1,33 @@
+namespace SyleZo.Core.Data.Interceptors;
+
+/// <summary>
+/// 单个拦截器的注册信息
+/// </summary>
+public class InterceptorRegistration
+{
+    /// <summary>
+    /// 拦截器实例（按类型或工厂注册时为 null）
+    /// </summary>
+    public ISaveInterceptor? Interceptor { get; init; }
+
+    /// <summary>
+    /// 拦截器类型（按类型注册时有效）
+    /// </summary>
+    public Type? InterceptorType { get; init; }
+
+    /// <summary>
+    /// 由外部工厂创建拦截器实例
+    /// <para>参数为 serviceProvider</para>
+    /// </summary>
+    public Func<IServiceProvider, ISaveInterceptor?>? Factory { get; init; }
+
+    /// <summary>
+    /// 执行顺序（数值越小越先执行，相同顺序保持注册顺序）
+    /// </summary>
+    public int Order { get; init; }
+
+    /// <summary>
+    /// 实体类型过滤器，返回 true 表示该实体操作将被此拦截器处理
+    /// </summary>
+    public Func<Type, bool>? EntityFilter { get; init; }
+}
