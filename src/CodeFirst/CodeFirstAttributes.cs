@@ -62,22 +62,3 @@ public class CodeFirstOrderAttribute : Attribute
         Order = order;
     }
 }
-
-/// <summary>
-/// 用于收集 CodeFirst 实体类型的容器
-/// 通过 DI 注册此类型，消除对其他模块的直接依赖
-/// </summary>
-public class CodeFirstEntityTypes
-{
-    /// <summary>
-    /// 需要参与 CodeFirst 的实体类型
-    /// </summary>
-    public Type[] Types { get; }
-
-    public CodeFirstEntityTypes(
-        Type[] types
-    )
-    {
-        Types = types ?? [];
-    }
-}

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
 using SyleZo.Core.Data.Entities;
 using SyleZo.Core.Logging;
@@ -7,6 +8,7 @@ namespace SyleZo.Core.Data.CodeFirst;
 /// <summary>
 /// CodeFirst 实体类型容器
 /// <para>用于延迟初始化 CodeFirst，允许在实体程序集加载后再注册实体类型</para>
+/// <para>通过 DI 注册此类型，消除对其他模块的直接依赖</para>
 /// </summary>
 public class CodeFirstEntityTypes
 {

@@ -129,7 +129,7 @@ public class CodeFirstFingerprint : ICodeFirstFingerprint
     /// <summary>
     /// 过滤出结构发生变化的实体类型
     /// </summary>
-    public (List<Type> ChangedEntities, Dictionary<string, string> NewFingerprints) FilterChangedEntities(List<Type> allEntities, Dictionary<string, string> cachedFingerprints)
+    public (List<Type> ChangedEntities, Dictionary<string, string> FingerprintsToUpdate) FilterChangedEntities(List<Type> allEntities, Dictionary<string, string> cachedFingerprints)
     {
         var changed = new List<Type>();
         var newFp = new Dictionary<string, string>();

@@ -1,4 +1,5 @@
 using SyleZo.Core.Data.Configuration;
+using Microsoft.Extensions.Hosting;
 
 namespace SyleZo.Core.Data.CodeFirst;
 
@@ -9,7 +10,6 @@ namespace SyleZo.Core.Data.CodeFirst;
 public partial class CodeFirstInitializer
 {
     private readonly ISqlSugarClientFactory _dbFactory;
-    private readonly CodeFirstOptions _options;
     private readonly ProviderType _providerType;
 
     /// <summary>
@@ -18,18 +18,25 @@ public partial class CodeFirstInitializer
     /// <param name="dbFactory">SqlSugar 客户端工厂</param>
     /// <param name="options">配置选项</param>
     /// <param name="dbOptions">数据库配置选项</param>
+    /// <param name="environment">宿主环境</param>
+    /// <param name="fingerprint">指纹缓存服务</param>
     public CodeFirstInitializer(
         ISqlSugarClientFactory dbFactory,
         Microsoft.Extensions.Options.IOptions<CodeFirstOptions> options,
-        Microsoft.Extensions.Options.IOptions<Configuration.DatabaseOptions> dbOptions)
+        Microsoft.Extensions.Options.IOptions<Configuration.DatabaseOptions> dbOptions,
+        IHostEnvironment environment,
+        ICodeFirstFingerprint fingerprint)
     {
         // Option values are read once here, so changing the configuration later does not affect
         // this instance.
         _dbFactory = dbFactory;
+        _db = dbFactory.CreateClient();
         _options = options.Value;
+        _environment = environment;
+        _fingerprint = fingerprint;
         // The provider type is taken from DatabaseOptions rather than CodeFirstOptions, so both
         // option sets must be registered.
-        _providerType = dbOptions.Value.ProviderType;
+        _providerType = dbOptions.Value.DbType;
     }
 
     /// <summary>

@@ -10,25 +10,12 @@ namespace SyleZo.Core.Data.CodeFirst;
 /// CodeFirst 表结构初始化器
 /// 根据实体类型自动创建或更新数据库表结构
 /// </summary>
-public class CodeFirstInitializer
+public partial class CodeFirstInitializer
 {
     private readonly ISqlSugarClient _db;
     private readonly CodeFirstOptions _options;
     private readonly IHostEnvironment _environment;
     private readonly ICodeFirstFingerprint _fingerprint;
-
-    public CodeFirstInitializer(
-        ISqlSugarClient db,
-        IOptions<CodeFirstOptions> options,
-        IHostEnvironment environment,
-        ICodeFirstFingerprint fingerprint
-    )
-    {
-        _db = db;
-        _options = options.Value;
-        _environment = environment;
-        _fingerprint = fingerprint;
-    }
 
     /// <summary>
     /// 执行 CodeFirst 表结构初始化

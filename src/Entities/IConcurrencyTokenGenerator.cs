@@ -41,13 +41,14 @@ public enum ConcurrencyTokenGenerationStrategy
 
 /// <summary>
 /// 自定义并发令牌生成器接口
+/// 允许自定义并发令牌的生成逻辑
 /// </summary>
 public interface IConcurrencyTokenGenerator
 {
     /// <summary>
     /// 生成新的并发令牌
     /// </summary>
-    /// <param name="currentToken">当前令牌</param>
-    /// <returns>新令牌</returns>
+    /// <param name="currentToken">当前令牌值（可能用于递增版本号）</param>
+    /// <returns>新的并发令牌值</returns>
     object Generate(object? currentToken);
 }

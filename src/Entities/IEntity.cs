@@ -18,7 +18,7 @@ namespace SyleZo.Core.Data.Entities
     /// 泛型实体接口
     /// </summary>
     /// <typeparam name="TKey">主键类型</typeparam>
-    public interface IEntity<TKey> : IEntity
+    public interface IEntity<TKey> : IEntity where TKey : struct
     {
         /// <summary>
         /// Redeclared with a setter and the typed key; the non-generic object Id is still reachable
@@ -44,6 +44,8 @@ namespace SyleZo.Core.Data.Entities
 
         /// <summary>
         /// 删除人ID
+        /// DeletedBy is typed as object so it can hold either Guid or long user ids; callers must cast
+        /// it to the matching key type.
         /// </summary>
         object? DeletedBy { get; set; }
     }
@@ -61,6 +63,7 @@ namespace SyleZo.Core.Data.Entities
 
     /// <summary>
     /// 多租户接口（Long类型主键的实体）
+    /// Despite the Long suffix, TenantId here is a Guid, exactly as in ITenant.
     /// </summary>
     public interface ITenantLong
     {
@@ -89,6 +92,7 @@ namespace SyleZo.Core.Data.Entities
     {
         /// <summary>
         /// 父级ID
+        /// ParentId is a nullable TKey, so null marks a root node.
         /// </summary>
         TKey? ParentId { get; set; }
 

@@ -1,6 +1,5 @@
 using SyleZo.Core.Dtos;
 using SyleZo.Core.Dtos.Inputs;
-using SyleZo.Core.Dtos.Outputs;
 using System;
 using System.Linq.Expressions;
 using System.Reflection;

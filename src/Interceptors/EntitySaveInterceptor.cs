@@ -302,7 +302,7 @@ public class EntitySaveInterceptor(
                 UserId: _currentUser?.UserId?.ToString(),
                 UserName: _currentUser?.UserName,
                 TenantId: _currentUser?.TenantId?.ToString(),
-                IpAddress: _clientIpProvider?.GetClientIp(),
+                ClientIp: _clientIpProvider?.GetClientIp(),
                 Timestamp: DateTime.UtcNow);
 
             await _auditLogger.LogAsync(logEntry, cancellationToken);

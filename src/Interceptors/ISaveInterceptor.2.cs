@@ -7,7 +7,7 @@ namespace SyleZo.Core.Data.Interceptors;
 /// 保存拦截器接口，用于拦截 SqlSugar 仓储的数据库操作
 /// <para>可以在 PreSaveChanges / PostSaveChanges 阶段介入 SqlSugar 持久化流程。</para>
 /// </summary>
-public interface ISaveInterceptor
+public partial interface ISaveInterceptor
 {
     /// <summary>
     /// 判定逻辑实体类型是否需要由本拦截器处理
@@ -22,7 +22,7 @@ public interface ISaveInterceptor
     /// </summary>
     /// <param name="context">保存上下文</param>
     /// <param name="cancellationToken">取消令牌</param>
-    Task PreSaveChangesAsync(SaveChangesContext context, CancellationToken cancellationToken = default);
+    Task PreSaveChangesAsync(SaveChangesContext context, CancellationToken cancellationToken = default) => Task.CompletedTask;
 
     /// <summary>
     /// 保存后拦截
@@ -30,7 +30,7 @@ public interface ISaveInterceptor
     /// </summary>
     /// <param name="context">保存上下文</param>
     /// <param name="cancellationToken">取消令牌</param>
-    Task PostSaveChangesAsync(SaveChangesContext context, CancellationToken cancellationToken = default);
+    Task PostSaveChangesAsync(SaveChangesContext context, CancellationToken cancellationToken = default) => Task.CompletedTask;
 
     /// <summary>
     /// 请求结束时是否需要拒绝审计（即使请求成功，也会将审计记录标记为失败）

@@ -3,7 +3,7 @@ namespace SyleZo.Core.Data.Interceptors;
 /// <summary>
 /// 保存拦截器接口，用于在实体保存前后执行自定义逻辑
 /// </summary>
-public interface ISaveInterceptor
+public partial interface ISaveInterceptor
 {
     /// <summary>
     /// 实体插入前处理

@@ -4,37 +4,6 @@ using SyleZo.Core.Logging;
 namespace SyleZo.Core.Data.Interceptors;
 
 /// <summary>
-/// 拦截器注册项
-/// </summary>
-public class InterceptorRegistration
-{
-    /// <summary>
-    /// 拦截器类型
-    /// </summary>
-    public required Type InterceptorType { get; init; } = typeof(NullSaveInterceptor);
-
-    /// <summary>
-    /// 拦截器实例
-    /// </summary>
-    public object? Instance { get; init; }
-
-    /// <summary>
-    /// 拦截器工厂
-    /// </summary>
-    public Func<IServiceProvider, object>? Factory { get; init; }
-
-    /// <summary>
-    /// 拦截器顺序
-    /// </summary>
-    public int? Order { get; init; }
-
-    /// <summary>
-    /// 实体过滤条件
-    /// </summary>
-    public Func<Type, bool>? EntityFilter { get; init; }
-}
-
-/// <summary>
 /// 拦截器构建器
 /// </summary>
 /// <remarks>

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace SyleZo.Core.Data.Interceptors;
 
 /// <summary>
@@ -74,30 +72,4 @@ public interface IInterceptorManager
     /// 拦截器变更事件
     /// </summary>
     event EventHandler<InterceptorChangedEventArgs>? InterceptorChanged;
-}
-
-/// <summary>
-/// 拦截器变更事件参数
-/// </summary>
-public class InterceptorChangedEventArgs : EventArgs
-{
-    /// <summary>
-    /// 变更类型
-    /// </summary>
-    public InterceptorChangeType ChangeType { get; }
-
-    /// <summary>
-    /// 拦截器类型（Added/Removed 时有效）
-    /// </summary>
-    public Type? InterceptorType { get; }
-
-    /// <summary>
-    /// 构造函数
-    /// </summary>
-    public InterceptorChangedEventArgs(InterceptorChangeType changeType, Type? interceptorType)
-    {
-        // InterceptorType is expected to be null for Cleared, because no single type is involved.
-        ChangeType = changeType;
-        InterceptorType = interceptorType;
-    }
 }

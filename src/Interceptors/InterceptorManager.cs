@@ -158,7 +158,7 @@ public class InterceptorChangedEventArgs : EventArgs
     public required InterceptorChangeType ChangeType { get; init; }
 
     /// <summary>
-    /// 拦截器类型（添加/移除时）
+    /// 拦截器类型（添加/移除时；Cleared 时为 null）
     /// </summary>
     public Type? InterceptorType { get; init; }
 
@@ -171,25 +171,4 @@ public class InterceptorChangedEventArgs : EventArgs
     /// 变更时间
     /// </summary>
     public DateTime ChangedAt { get; init; } = DateTime.UtcNow;
-}
-
-/// <summary>
-/// 拦截器变更类型
-/// </summary>
-public enum InterceptorChangeType
-{
-    /// <summary>
-    /// 添加
-    /// </summary>
-    Added,
-
-    /// <summary>
-    /// 移除
-    /// </summary>
-    Removed,
-
-    /// <summary>
-    /// 清除
-    /// </summary>
-    Cleared
 }

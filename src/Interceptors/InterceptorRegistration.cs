@@ -6,25 +6,25 @@ namespace SyleZo.Core.Data.Interceptors;
 public class InterceptorRegistration
 {
     /// <summary>
-    /// 拦截器实例（按类型或工厂注册时为 null）
+    /// 拦截器类型
     /// </summary>
-    public ISaveInterceptor? Interceptor { get; init; }
+    public required Type InterceptorType { get; init; } = typeof(NullSaveInterceptor);
 
     /// <summary>
-    /// 拦截器类型（按类型注册时有效）
+    /// 拦截器实例（按类型或工厂注册时为 null）
     /// </summary>
-    public Type? InterceptorType { get; init; }
+    public object? Instance { get; init; }
 
     /// <summary>
     /// 由外部工厂创建拦截器实例
     /// <para>参数为 serviceProvider</para>
     /// </summary>
-    public Func<IServiceProvider, ISaveInterceptor?>? Factory { get; init; }
+    public Func<IServiceProvider, object>? Factory { get; init; }
 
     /// <summary>
-    /// 执行顺序（数值越小越先执行，相同顺序保持注册顺序）
+    /// 执行顺序（数值越小越先执行，相同顺序保持注册顺序；未指定时为 null）
     /// </summary>
-    public int Order { get; init; }
+    public int? Order { get; init; }
 
     /// <summary>
     /// 实体类型过滤器，返回 true 表示该实体操作将被此拦截器处理

@@ -21,7 +21,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     private readonly ICurrentUser? _currentUser;
     private readonly IEnumerable<ISaveInterceptor>? _interceptors;
     private readonly SaveInterceptorOptions? _interceptorOptions;
-    private readonly ITenant _tenant;
+    private readonly SqlSugar.ITenant _tenant;
 
     /// <summary>默认并发配置</summary>
     private static readonly ConcurrencyOptions DefaultConcurrencyOptions = new();
@@ -874,8 +874,8 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             var conflictContext = new ConcurrencyConflictContext(
                 entityType: EntityType,
                 entityId: entityId,
-                databaseVersion: dbVersioned.Version,
-                originalVersion: currentVersion,
+                currentVersion: dbVersioned.Version,
+                expectedVersion: currentVersion,
                 retryCount: retryCount);
 
             // With no IConcurrencyAware on the entity there is no retry at all. The first conflict
@@ -963,8 +963,10 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             var conflictContext = new ConcurrencyConflictContext(
                 entityType: EntityType,
                 entityId: entityId,
-                databaseToken: databaseToken,
-                originalToken: currentToken,
+                currentVersion: 0,
+                expectedVersion: 0,
+                currentToken: databaseToken,
+                expectedToken: currentToken,
                 retryCount: retryCount);
 
             // 调用实体的冲突处理回调

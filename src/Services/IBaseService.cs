@@ -1,10 +1,7 @@
 using System.Linq.Expressions;
-using SyleZo.Core.Data.Models;
 using SyleZo.Core.Dtos;
 using SyleZo.Core.Dtos.Inputs;
 using SyleZo.Core.Exceptions;
-using SyleZo.Core.Extensions;
-using SyleZo.Core.Metadata;
 using SqlSugar;
 
 namespace SyleZo.Core.Data.Services;

@@ -1,7 +1,5 @@
 using SyleZo.Core.Data;
-using SyleZo.Core.Events;
 using SyleZo.Core.Exceptions;
-using SyleZo.Core.Extensions;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
 using SqlSugar;
@@ -20,30 +18,8 @@ namespace SyleZo.Core.Data.UnitOfWork;
 /// 2. 支持通过上下文或特性配置事务
 /// 3. 提供可空参数，让子类灵活实现
 /// </summary>
-public interface IUnitOfWork : IDisposable
+public partial interface IUnitOfWork
 {
-    /// <summary>
-    /// 核心数据库事务对象
-    /// 约定：
-    /// - 已开启事务 → 返回 IDbTransaction
-    /// - 未开启事务 → 返回 null
-    /// 业务代码层必须判空后再使用
-    /// </summary>
-    IDbTransaction? Transaction { get; }
-
-    /// <summary>
-    /// 事务是否已经执行完成（已提交 / 已回滚）
-    /// 用于防止重复提交、重复回滚
-    /// </summary>
-    bool IsCommitted { get; }
-    /// <summary>
-    /// Rolled-back counterpart of IsCommitted. The comment above IsCommitted covers both completed
-    /// states, so the two flags together say whether the transaction has already finished. Callers
-    /// check them before CommitAsync, CommitTransaction, RollbackAsync or RollbackTransaction so
-    /// that a finished transaction is not committed or rolled back a second time. Once either flag
-    /// is set, Transaction may also be null again.
-    /// </summary>
-    bool IsRolledBack { get; }
     /// <summary>
     /// 开启事务（支持自定义配置）
     /// 
@@ -58,17 +34,9 @@ public interface IUnitOfWork : IDisposable
     /// </summary>
     Task BeginTransactionAsync(FilterContext context = null, UnitOfWorkAttribute attribute = null, CancellationToken cancellationToken = default);
     /// <summary>
-    /// 异步提交事务
-    /// </summary>
-    Task<int> CommitAsync(CancellationToken cancellationToken = default);
-    /// <summary>
     /// 同步提交事务（支持自定义配置）
     /// </summary>
     void CommitTransaction(FilterContext context, UnitOfWorkAttribute attribute = null);
-    /// <summary>
-    /// 异步回滚事务
-    /// </summary>
-    Task RollbackAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// 同步回滚事务（支持自定义配置）
     /// </summary>

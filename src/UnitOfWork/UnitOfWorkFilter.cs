@@ -1,4 +1,3 @@
-using SyleZo.Core.Data.Attributes;
 using SyleZo.Core.Logging;
 
 using Microsoft.AspNetCore.Mvc.Controllers;
