@@ -67,6 +67,7 @@ public static class DataExtensions
             var db = new SqlSugarScope(
                 new ConnectionConfig
                 {
+                    ConfigId = SqlSugarConst.MainConfigId,
                     ConnectionString = options.MainConnectionString,
                     DbType = ConvertDbType(options.DbType),
                     IsAutoCloseConnection = true,

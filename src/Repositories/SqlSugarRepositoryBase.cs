@@ -760,7 +760,9 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// <inheritdoc />
     public async Task<int> UpdateAsync(TEntity entity)
     {
-        await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, null));
+        // The stored row is the original that the update hooks compare against (audit of changed fields).
+        var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
+        await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
 
         // 检查并发配置
         var options = GetConcurrencyOptions();
@@ -1033,7 +1035,9 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// <inheritdoc />
     public async Task<int> UpdateColumnsAsync(TEntity entity, Expression<Func<TEntity, object>> columns)
     {
-        await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, null));
+        // The stored row is the original that the update hooks compare against (audit of changed fields).
+        var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
+        await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
 
         // Column-limited updates honour IVersion but never the token attribute, and unlike
         // UpdateAsync they ignore EnableOptimisticLock.
@@ -1052,7 +1056,9 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// <inheritdoc />
     public async Task<int> UpdateIgnoreColumnsAsync(TEntity entity, Expression<Func<TEntity, object>> ignoreColumns)
     {
-        await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, null));
+        // The stored row is the original that the update hooks compare against (audit of changed fields).
+        var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
+        await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
 
         if (SupportsVersion && entity is IVersion versionedEntity)
         {
