@@ -64,8 +64,10 @@ public static class DataExtensions
 
             // A new SqlSugarScope is created for every DI scope, and the filters and AOP hooks
             // below are attached to that instance only.
+            // The main connection comes first (the scope acts as its client); each of
+            // DatabaseOptions.Connections follows under its Name as ConfigId.
             var db = new SqlSugarScope(
-                new ConnectionConfig
+                new[] { new ConnectionConfig
                 {
                     ConfigId = SqlSugarConst.MainConfigId,
                     ConnectionString = options.MainConnectionString,
@@ -78,7 +80,14 @@ public static class DataExtensions
                         {
                         }
                     }
-                },
+                } }.Concat(options.Connections.Select(c => new ConnectionConfig
+                {
+                    ConfigId = c.Name,
+                    ConnectionString = c.ConnectionString,
+                    DbType = ConvertDbType(c.DbType),
+                    IsAutoCloseConnection = true,
+                    InitKeyType = InitKeyType.Attribute
+                })).ToList(),
                 config =>
                 {
                     // 配置日志（如果启用）
@@ -181,7 +190,10 @@ public static class DataExtensions
         // Unlike the TryAdd registrations above, each call adds another entity-type set and
         // another hosted service.
         services.AddConfigurableOptions<CodeFirstOptions>();
-        services.AddSingleton(new CodeFirstEntityTypes(entityTypes));
+        services.AddSingleton(new CodeFirst.CodeFirstEntityTypes(entityTypes));
+        // The initializer uses the scoped client, so each one gets a scope of its own: the hosted
+        // service (a singleton) can then take it where the container validates scopes.
+        services.TryAddTransient(provider => ActivatorUtilities.CreateInstance<CodeFirstInitializer>(provider.CreateScope().ServiceProvider));
         // The hosted service runs at host startup, after the container has been built.
         services.AddHostedService<CodeFirstHostedService>();
         return services;

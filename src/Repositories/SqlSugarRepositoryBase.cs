@@ -3,6 +3,7 @@ using System.Reflection;
 using Microsoft.Extensions.Options;
 using SqlSugar;
 using SyleZo.Core.Auth;
+using SyleZo.Core.Data.Audit;
 using SyleZo.Core.Data.Exceptions;
 using SyleZo.Core.Dtos;
 using SyleZo.Core.Exceptions;
@@ -79,6 +80,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         await InvokeBatchInterceptorsAsync(
             i => i.OnInsertingBatchAsync(entityList, options.CancellationToken),
             "OnInsertingBatch");
+        await InvokeSaveChangesAsync(true, AuditOperation.Insert, entityList);
 
         var totalCount = entityList.Count;
         var processedCount = 0;
@@ -114,6 +116,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             await InvokeBatchInterceptorsAsync(
                 i => i.OnInsertedBatchAsync(entityList, options.CancellationToken),
                 "OnInsertedBatch");
+            await InvokeSaveChangesAsync(false, AuditOperation.Insert, entityList);
 
             return processedCount;
         }
@@ -190,11 +193,13 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
 
         await InvokeBatchInterceptorsAsync(
             i => i.OnUpdatingBatchAsync(entities), "OnUpdatingBatch");
+        await InvokeSaveChangesAsync(true, AuditOperation.Update, entities);
 
         var result = await Context.Fastest<TEntity>().BulkUpdateAsync(entities);
 
         await InvokeBatchInterceptorsAsync(
             i => i.OnUpdatedBatchAsync(entities), "OnUpdatedBatch");
+        await InvokeSaveChangesAsync(false, AuditOperation.Update, entities);
 
         return result;
     }
@@ -226,6 +231,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         await InvokeBatchInterceptorsAsync(
             i => i.OnUpdatingBatchAsync(entityList, options.CancellationToken),
             "OnUpdatingBatch");
+        await InvokeSaveChangesAsync(true, AuditOperation.Update, entityList);
 
         var totalCount = entityList.Count;
         var processedCount = 0;
@@ -254,6 +260,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             await InvokeBatchInterceptorsAsync(
                 i => i.OnUpdatedBatchAsync(entityList, options.CancellationToken),
                 "OnUpdatedBatch");
+            await InvokeSaveChangesAsync(false, AuditOperation.Update, entityList);
 
             return processedCount;
         }
@@ -323,7 +330,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     {
         // Order is applied again on each call. Hooks with equal Order keep the sequence they were
         // registered in.
-        return _interceptors?.OrderBy(i => i.Order) ?? Enumerable.Empty<ISaveInterceptor>();
+        return _interceptors?.Where(i => i.SupportsEntity(EntityType)).OrderBy(i => i.Order) ?? Enumerable.Empty<ISaveInterceptor>();
     }
 
     /// <summary>调用所有拦截器的指定方法</summary>
@@ -344,6 +351,13 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
                 Log.Warning<SqlSugarRepositoryBase<TEntity>>(ex, "拦截器 {InterceptorType} 执行失败", interceptor.GetType().Name);
             }
         }
+    }
+
+    /// <summary>调用支持该实体的拦截器的保存前/保存后钩子</summary>
+    private Task InvokeSaveChangesAsync(bool isPre, AuditOperation operation, IEnumerable<TEntity> entities)
+    {
+        var context = new SaveChangesContext { EntityType = EntityType, Entities = entities.ToList<object>(), Operation = operation };
+        return InvokeInterceptorsAsync(i => isPre ? i.PreSaveChangesAsync(context) : i.PostSaveChangesAsync(context));
     }
 
     /// <summary>
@@ -731,8 +745,10 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     public async Task<int> InsertAsync(TEntity entity)
     {
         await InvokeInterceptorsAsync(i => i.OnInsertingAsync(entity));
+        await InvokeSaveChangesAsync(true, AuditOperation.Insert, [entity]);
         var result = await base.InsertAsync(entity);
         await InvokeInterceptorsAsync(i => i.OnInsertedAsync(entity));
+        await InvokeSaveChangesAsync(false, AuditOperation.Insert, [entity]);
         return result ? 1 : 0;
     }
 
@@ -740,8 +756,10 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     public async Task<TEntity> InsertReturnEntityAsync(TEntity entity)
     {
         await InvokeInterceptorsAsync(i => i.OnInsertingAsync(entity));
+        await InvokeSaveChangesAsync(true, AuditOperation.Insert, [entity]);
         var result = await Context.Insertable(entity).ExecuteReturnEntityAsync();
         await InvokeInterceptorsAsync(i => i.OnInsertedAsync(entity));
+        await InvokeSaveChangesAsync(false, AuditOperation.Insert, [entity]);
         return result;
     }
 
@@ -752,8 +770,10 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             return 0;
 
         await InvokeBatchInterceptorsAsync(i => i.OnInsertingBatchAsync(entities), "OnInsertingBatch");
+        await InvokeSaveChangesAsync(true, AuditOperation.Insert, entities);
         var result = await Context.Insertable(entities).ExecuteCommandAsync();
         await InvokeBatchInterceptorsAsync(i => i.OnInsertedBatchAsync(entities), "OnInsertedBatch");
+        await InvokeSaveChangesAsync(false, AuditOperation.Insert, entities);
         return result;
     }
 
@@ -763,6 +783,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         // The stored row is the original that the update hooks compare against (audit of changed fields).
         var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
         await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
+        await InvokeSaveChangesAsync(true, AuditOperation.Update, [entity]);
 
         // 检查并发配置
         var options = GetConcurrencyOptions();
@@ -773,6 +794,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             // 乐观锁未启用，直接更新
             var updateResult = await base.UpdateAsync(entity);
             await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return updateResult ? 1 : 0;
         }
 
@@ -781,6 +803,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         {
             var result = await UpdateWithVersionCheckAsync(entity, versionedEntity);
             await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return result;
         }
 
@@ -791,12 +814,14 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             var tokenAttribute = tokenProperty.GetCustomAttribute<ConcurrencyTokenAttribute>();
             var result = await UpdateWithConcurrencyTokenAsync(entity, tokenProperty, tokenAttribute);
             await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return result;
         }
 
         // 默认更新
         var noLockResult = await base.UpdateAsync(entity);
         await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+        await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
         return noLockResult ? 1 : 0;
     }
 
@@ -813,7 +838,8 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// </summary>
     private async Task<int> UpdateColumnsWithVersionCheckAsync(TEntity entity, Expression<Func<TEntity, object>> columns, IVersion versionedEntity)
     {
-        return await UpdateWithVersionCheckCoreAsync(entity, versionedEntity, updateable => updateable.UpdateColumns(columns));
+        // The version column is written with the chosen columns, so the row gets its new version.
+        return await UpdateWithVersionCheckCoreAsync(entity, versionedEntity, updateable => updateable.UpdateColumns(columns).UpdateColumns(new[] { nameof(IVersion.Version) }));
     }
 
     /// <summary>
@@ -840,15 +866,16 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         object? entityId;
         IVersion? dbVersioned;
 
-        // Each pass re-reads the in-memory Version and issues an UPDATE guarded by "version column
-        // = that value". Zero affected rows means another writer got there first, or that the row
-        // is gone.
+        // Each pass re-reads the in-memory Version and issues an UPDATE that writes that value + 1,
+        // guarded by "version column = that value". Zero affected rows means another writer got
+        // there first, or that the row is gone.
         while (true)
         {
             currentVersion = versionedEntity.Version;
             var versionColumnName = GetVersionColumnName();
 
-            // 构建带版本号条件的更新
+            // 构建带版本号条件的更新（写入新版本号，条件校验旧版本号）
+            versionedEntity.Version = currentVersion + 1;
             var updateable = configureUpdateable(Context.Updateable(entity));
             var updateResult = await updateable
                 .Where($"{versionColumnName} = @version", new { version = currentVersion })
@@ -857,9 +884,10 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             if (updateResult > 0)
             {
                 // 版本匹配，更新成功
-                versionedEntity.Version = currentVersion + 1;
                 return updateResult;
             }
+
+            versionedEntity.Version = currentVersion;
 
             // 版本不匹配，查询数据库当前版本
             entityId = GetEntityId(entity);
@@ -937,8 +965,17 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         // ToString(). A null token makes the WHERE compare against null.
         while (true)
         {
-            currentToken = tokenProperty.GetValue(entity)?.ToString();
+            var originalToken = tokenProperty.GetValue(entity);
+            currentToken = originalToken?.ToString();
             var tokenColumnName = GetColumnName(tokenProperty);
+
+            // The row is written with the new token while the WHERE checks the current one.
+            if (tokenAttribute?.AutoGenerate == true)
+            {
+                // 生成新令牌并更新
+                var newToken = tokenAttribute.GenerateToken(currentToken);
+                tokenProperty.SetValue(entity, newToken);
+            }
 
             // 构建带令牌条件的更新
             var updateResult = await Context.Updateable(entity)
@@ -948,14 +985,10 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             if (updateResult > 0)
             {
                 // 令牌匹配，更新成功
-                if (tokenAttribute?.AutoGenerate == true)
-                {
-                    // 生成新令牌并更新
-                    var newToken = tokenAttribute.GenerateToken(currentToken);
-                    tokenProperty.SetValue(entity, newToken);
-                }
                 return updateResult;
             }
+
+            tokenProperty.SetValue(entity, originalToken);
 
             // 令牌不匹配，查询数据库当前令牌
             entityId = GetEntityId(entity);
@@ -1038,6 +1071,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         // The stored row is the original that the update hooks compare against (audit of changed fields).
         var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
         await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
+        await InvokeSaveChangesAsync(true, AuditOperation.Update, [entity]);
 
         // Column-limited updates honour IVersion but never the token attribute, and unlike
         // UpdateAsync they ignore EnableOptimisticLock.
@@ -1045,11 +1079,13 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         {
             var result = await UpdateColumnsWithVersionCheckAsync(entity, columns, versionedEntity);
             await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return result;
         }
 
         var updateResult = await Context.Updateable(entity).UpdateColumns(columns).ExecuteCommandAsync();
         await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+        await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
         return updateResult;
     }
 
@@ -1059,16 +1095,19 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         // The stored row is the original that the update hooks compare against (audit of changed fields).
         var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
         await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
+        await InvokeSaveChangesAsync(true, AuditOperation.Update, [entity]);
 
         if (SupportsVersion && entity is IVersion versionedEntity)
         {
             var result = await UpdateIgnoreColumnsWithVersionCheckAsync(entity, ignoreColumns, versionedEntity);
             await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return result;
         }
 
         var updateResult = await Context.Updateable(entity).IgnoreColumns(ignoreColumns).ExecuteCommandAsync();
         await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+        await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
         return updateResult;
     }
 
@@ -1088,18 +1127,21 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             return 0;
 
         await InvokeBatchInterceptorsAsync(i => i.OnUpdatingBatchAsync(entities), "OnUpdatingBatch");
+        await InvokeSaveChangesAsync(true, AuditOperation.Update, entities);
 
         // 如果实体有版本号字段，需要逐个检查并发
         if (SupportsVersion)
         {
             var totalAffected = await UpdateBatchWithVersionParallelAsync(entities);
             await InvokeBatchInterceptorsAsync(i => i.OnUpdatedBatchAsync(entities), "OnUpdatedBatch");
+            await InvokeSaveChangesAsync(false, AuditOperation.Update, entities);
             return totalAffected;
         }
 
         // 无版本号时批量更新
         var result = await Context.Updateable<TEntity>(entities).ExecuteCommandAsync();
         await InvokeBatchInterceptorsAsync(i => i.OnUpdatedBatchAsync(entities), "OnUpdatedBatch");
+        await InvokeSaveChangesAsync(false, AuditOperation.Update, entities);
         return result;
     }
 
@@ -1140,6 +1182,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
                 return 0;
 
             await InvokeInterceptorsAsync(i => i.OnDeletingAsync(entity));
+            await InvokeSaveChangesAsync(true, AuditOperation.Delete, [entity]);
 
             // Only the three soft-delete columns are written, so other pending changes on the
             // loaded entity are not saved. The version column is not checked here either.
@@ -1152,6 +1195,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             var result = await Context.Updateable(entity).UpdateColumns(new[] { "IsDeleted", "DeletedAt", "DeletedBy" }).ExecuteCommandAsync();
 
             await InvokeInterceptorsAsync(i => i.OnDeletedAsync(entity));
+            await InvokeSaveChangesAsync(false, AuditOperation.Delete, [entity]);
             return result;
         }
         // Hard deletes by id run no interceptors, unlike the soft-delete path above.
@@ -1173,6 +1217,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
                 return 0;
 
             await InvokeBatchInterceptorsAsync(i => i.OnDeletingBatchAsync(entities), "OnDeletingBatch");
+            await InvokeSaveChangesAsync(true, AuditOperation.Delete, entities);
 
             var currentUserId = GetCurrentUserId();
             foreach (var entity in entities)
@@ -1187,6 +1232,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             var result = await Context.Updateable(entities).UpdateColumns(new[] { "IsDeleted", "DeletedAt", "DeletedBy" }).ExecuteCommandAsync();
 
             await InvokeBatchInterceptorsAsync(i => i.OnDeletedBatchAsync(entities), "OnDeletedBatch");
+            await InvokeSaveChangesAsync(false, AuditOperation.Delete, entities);
             return result;
         }
         // Hard deletes skip interceptors.
@@ -1216,6 +1262,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             return 0;
 
         await InvokeInterceptorsAsync(i => i.OnDeletingAsync(entity));
+        await InvokeSaveChangesAsync(true, AuditOperation.Delete, [entity]);
 
         if (entity is ISoftDelete soft)
         {
@@ -1226,6 +1273,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         var result = await Context.Updateable(entity).UpdateColumns(new[] { "IsDeleted", "DeletedAt", "DeletedBy" }).ExecuteCommandAsync();
 
         await InvokeInterceptorsAsync(i => i.OnDeletedAsync(entity));
+        await InvokeSaveChangesAsync(false, AuditOperation.Delete, [entity]);
         return result;
     }
 
@@ -1242,6 +1290,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             return 0;
 
         await InvokeBatchInterceptorsAsync(i => i.OnDeletingBatchAsync(entities), "OnDeletingBatch");
+        await InvokeSaveChangesAsync(true, AuditOperation.Delete, entities);
 
         var currentUserId = GetCurrentUserId();
         // One set-based UPDATE using the same predicate that loaded the entities, so the affected
@@ -1259,6 +1308,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         var result = await update.Where(where).ExecuteCommandAsync();
 
         await InvokeBatchInterceptorsAsync(i => i.OnDeletedBatchAsync(entities), "OnDeletedBatch");
+        await InvokeSaveChangesAsync(false, AuditOperation.Delete, entities);
         return result;
     }
 

@@ -279,9 +279,9 @@ public static class TreeEntityExtensions
             entity.Level = 0;
         }
 
-        // The path is derived from the ancestors as now stored. The move itself is not yet saved,
-        // but it starts from the entity's own Id, so the new parent is found through the in-memory
-        // ParentId. For example, moving node 7 under 3, whose parent is 1, gives "/1/3/7".
+        // The path is derived from the ancestors as stored, so the new ParentId is saved first. For
+        // example, moving node 7 under 3, whose parent is 1, gives "/1/3/7".
+        await repository.UpdateAsync(entity);
         entity.Path = await repository.CalculatePathAsync<TEntity, TKey>(entity, cancellationToken: cancellationToken);
         await repository.UpdateAsync(entity);
 

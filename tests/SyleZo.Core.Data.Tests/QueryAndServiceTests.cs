@@ -1,3 +1,6 @@
+using Microsoft.Data.Sqlite;
+using SqlSugar;
+using SyleZo.Core.Data.Configuration;
 using SyleZo.Core.Data.Extensions;
 using SyleZo.Core.Data.Repositories;
 using SyleZo.Core.Data.Services;
@@ -105,6 +108,31 @@ public class QueryAndServiceTests
 
         using var broken = new TestDatabase(o => o.MainConnectionString = "Data Source=/nonexistent-dir/x.db");
         Assert.False(await broken.Get<ISqlSugarClientFactory>().CheckConnectionAsync());
+    }
+
+    [Fact]
+    public async Task A_named_connection_is_reachable_and_ChangeDatabase_writes_to_it()
+    {
+        var archive = Path.Combine(Path.GetTempPath(), $"sylezo-{Guid.NewGuid():N}.db");
+        try
+        {
+            using var db = new TestDatabase(o => o.Connections = [new DatabaseConnection { Name = "Archive", ConnectionString = $"Data Source={archive}", DbType = ProviderType.SQLite }], tables: typeof(Tag));
+            var factory = db.Get<ISqlSugarClientFactory>();
+            Assert.True(factory.HasConnection("Archive"));
+            factory.CreateClient("Archive").CodeFirst.InitTables<Tag>();
+
+            var repo = (SqlSugarRepositoryBase<Tag>)db.Repo<Tag>();
+            repo.ChangeDatabase("Archive");
+            await repo.InsertAsync(new Tag { Name = "archived" });
+
+            Assert.Equal(1, await repo.CountAsync());
+            Assert.Equal(0, await factory.CreateClient().Queryable<Tag>().CountAsync());
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            File.Delete(archive);
+        }
     }
 
     [Fact]
