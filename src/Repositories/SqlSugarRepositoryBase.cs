@@ -353,6 +353,10 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         }
     }
 
+    /// <summary>读取实体在库中的原始行，供更新钩子比较变更字段（审计）</summary>
+    private async Task<TEntity?> GetOriginalAsync(TEntity entity) =>
+        GetEntityId(entity) is { } id ? await GetByIdAsync(id) : null;
+
     /// <summary>调用支持该实体的拦截器的保存前/保存后钩子</summary>
     private Task InvokeSaveChangesAsync(bool isPre, AuditOperation operation, IEnumerable<TEntity> entities)
     {
@@ -780,8 +784,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// <inheritdoc />
     public async Task<int> UpdateAsync(TEntity entity)
     {
-        // The stored row is the original that the update hooks compare against (audit of changed fields).
-        var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
+        var original = await GetOriginalAsync(entity);
         await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
         await InvokeSaveChangesAsync(true, AuditOperation.Update, [entity]);
 
@@ -1068,8 +1071,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// <inheritdoc />
     public async Task<int> UpdateColumnsAsync(TEntity entity, Expression<Func<TEntity, object>> columns)
     {
-        // The stored row is the original that the update hooks compare against (audit of changed fields).
-        var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
+        var original = await GetOriginalAsync(entity);
         await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
         await InvokeSaveChangesAsync(true, AuditOperation.Update, [entity]);
 
@@ -1092,8 +1094,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// <inheritdoc />
     public async Task<int> UpdateIgnoreColumnsAsync(TEntity entity, Expression<Func<TEntity, object>> ignoreColumns)
     {
-        // The stored row is the original that the update hooks compare against (audit of changed fields).
-        var original = GetEntityId(entity) is { } originalId ? await GetByIdAsync(originalId) : null;
+        var original = await GetOriginalAsync(entity);
         await InvokeInterceptorsAsync(i => i.OnUpdatingAsync(entity, original));
         await InvokeSaveChangesAsync(true, AuditOperation.Update, [entity]);
 

@@ -47,11 +47,8 @@ public class EntityColumnInfo
     public bool IsPrimarykey { get; set; }
     public bool IsIdentity { get; set; }
     public bool IsIgnore { get; set; }
-    public bool IsNullable { get; set; }
     public bool IsOnlyIgnoreUpdate { get; set; }
     public bool IsOnlyIgnoreInsert { get; set; }
-    public int Length { get; set; }
-    public string? ColumnDescription { get; set; }
 
     internal object? GetValue(object entity) => PropertyInfo.GetValue(entity);
 
@@ -98,11 +95,8 @@ public class EntityMaintenanceProvider
                 IsPrimarykey = attr?.IsPrimaryKey == true,
                 IsIdentity = attr?.IsIdentity == true,
                 IsIgnore = attr?.IsIgnore == true,
-                IsNullable = attr?.IsNullable == true || Nullable.GetUnderlyingType(p.PropertyType) != null,
                 IsOnlyIgnoreUpdate = attr?.IsOnlyIgnoreUpdate == true,
-                IsOnlyIgnoreInsert = attr?.IsOnlyIgnoreInsert == true,
-                Length = attr?.Length ?? 0,
-                ColumnDescription = attr?.ColumnDescription
+                IsOnlyIgnoreInsert = attr?.IsOnlyIgnoreInsert == true
             };
             _config.ConfigureExternalServices?.EntityService?.Invoke(p, column);
             if (!column.IsIgnore)

@@ -12,14 +12,8 @@ public class CodeFirstProvider
 
     internal CodeFirstProvider(SqlSugarClient client) => _client = client;
 
-    /// <summary>SQLite TEXT has no length, so this is only recorded.</summary>
-    internal int StringDefaultLength { get; private set; }
-
-    public CodeFirstProvider SetStringDefaultLength(int length)
-    {
-        StringDefaultLength = length;
-        return this;
-    }
+    /// <summary>SQLite TEXT has no length, so this changes nothing.</summary>
+    public CodeFirstProvider SetStringDefaultLength(int length) => this;
 
     /// <summary>Split tables are kept as one table in this stand-in.</summary>
     public SplitCodeFirstProvider SplitTables() => new(this);
