@@ -75,6 +75,11 @@ public class CodeFirstHostedService : IHostedService
                 Log.Information<CodeFirstHostedService>(
                     "CodeFirst 自动初始化完成: {Message}", result.Message);
             }
+            else if (result.Skipped)
+            {
+                Log.Information<CodeFirstHostedService>(
+                    "CodeFirst 自动初始化已跳过: {Message}", result.Message);
+            }
             else
             {
                 Log.Error<CodeFirstHostedService>(

@@ -154,7 +154,7 @@ public class UnitOfWork : IUnitOfWork
     /// <param name="context">过滤器上下文</param>
     /// <param name="attribute">工作单元特性</param>
     /// <param name="cancellationToken">取消令牌</param>
-    public async Task BeginTransactionAsync(FilterContext context = null, UnitOfWorkAttribute? attribute = null, CancellationToken cancellationToken = default)
+    public Task BeginTransactionAsync(FilterContext context = null, UnitOfWorkAttribute? attribute = null, CancellationToken cancellationToken = default)
     {
         if (_disposed)
             throw new ObjectDisposedException(nameof(UnitOfWork));
@@ -192,6 +192,7 @@ public class UnitOfWork : IUnitOfWork
             Log.Debug<UnitOfWork>("事务开始: TransactionId={TransactionId}, IsolationLevel={IsolationLevel}",
                 TransactionId, isolationLevel);
         }
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -332,6 +333,7 @@ public class UnitOfWork : IUnitOfWork
     /// </summary>
     public void OnCompleted(FilterContext actionContext = null, FilterContext resultContext = null)
     {
+        CommitTransaction(resultContext, _attribute);
     }
 
     /// <summary>

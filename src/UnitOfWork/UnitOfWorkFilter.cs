@@ -105,14 +105,13 @@ public class UnitOfWorkFilter : IAsyncActionFilter, IOrderedFilter
     /// </summary>
     private static UnitOfWorkAttribute? GetUnitOfWorkAttribute(ActionExecutingContext context)
     {
-        // Endpoint metadata can hold attributes from both the action and the controller. The first
-        // match is taken.
-        UnitOfWorkAttribute? actionAttr = context.ActionDescriptor.EndpointMetadata
+        // The action method's own attribute comes first; endpoint metadata, where the controller's
+        // stands before the action's, is the fallback.
+        UnitOfWorkAttribute? actionAttr = (context.ActionDescriptor as ControllerActionDescriptor)?.MethodInfo
+            .GetCustomAttributes(typeof(UnitOfWorkAttribute), true)
             .OfType<UnitOfWorkAttribute>()
             .FirstOrDefault();
 
-        // The fallback runs the same lookup as the first query, so it can only return null at this
-        // point.
         if (actionAttr != null) return actionAttr;
 
         return context.ActionDescriptor.EndpointMetadata
