@@ -86,7 +86,7 @@ public class InterceptorBuilder
         // SoftDeleteInterceptor instance is recorded with 20.
         var registration = new InterceptorRegistration
         {
-            InterceptorType = typeof(TInterceptor),
+            InterceptorType = instance.GetType(),
             Instance = instance,
             Order = order ?? instance.Order,
             EntityFilter = filter
@@ -178,7 +178,7 @@ public class InterceptorBuilder
     {
         // Factory and provider registrations resolve again on each call, so they can give new
         // objects each time. Stored instances are returned as the same object.
-        var interceptors = new List<ISaveInterceptor>();
+        var interceptors = new List<(ISaveInterceptor Interceptor, int Order)>();
 
         foreach (var reg in _registrations)
         {
@@ -206,7 +206,7 @@ public class InterceptorBuilder
             // failing the whole build.
             if (interceptor != null)
             {
-                interceptors.Add(interceptor);
+                interceptors.Add((interceptor, reg.Order ?? interceptor.Order));
             }
             else
             {
@@ -215,7 +215,7 @@ public class InterceptorBuilder
         }
 
         // 按 Order 排序
-        return interceptors.OrderBy(i => i.Order).ToList();
+        return interceptors.OrderBy(i => i.Order).Select(i => i.Interceptor).ToList();
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ public class InterceptorBuilder
     /// <returns>适用于该实体类型的拦截器列表</returns>
     public List<ISaveInterceptor> BuildForEntity(Type entityType)
     {
-        var interceptors = new List<ISaveInterceptor>();
+        var interceptors = new List<(ISaveInterceptor Interceptor, int Order)>();
 
         foreach (var reg in _registrations)
         {
@@ -255,14 +255,14 @@ public class InterceptorBuilder
             // Unresolved registrations are dropped here without a warning.
             if (interceptor != null)
             {
-                interceptors.Add(interceptor);
+                interceptors.Add((interceptor, reg.Order ?? interceptor.Order));
             }
         }
 
-        // Sorting uses each interceptor's own Order property, not the registration's Order.
+        // Sorting uses the registration's Order where it has one, else the interceptor's own.
         // OrderBy is stable, so equal values keep registration order. For example, two
         // interceptors reporting 0 run in the order they were added.
-        return interceptors.OrderBy(i => i.Order).ToList();
+        return interceptors.OrderBy(i => i.Order).Select(i => i.Interceptor).ToList();
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using SyleZo.Core.Dtos;
 
 using SqlSugar;
 
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Text;
 
@@ -151,9 +152,9 @@ public static class CursorPaginationHelper
     {
         if (value == null) return null;
 
-        // The value is encoded as its ToString text. DecodeCursor must be able to parse that same
-        // text back for the key type.
-        string raw = value.ToString() ?? "";
+        // The value is encoded as its ToString text (a DateTime in round-trip form, to keep the
+        // fraction of a second). DecodeCursor must be able to parse that same text back.
+        string raw = (value is DateTime dateTime ? dateTime.ToString("O") : value.ToString()) ?? "";
         byte[] bytes = Encoding.UTF8.GetBytes(raw);
 
         // Base64 URL 安全编码：+ -> -, / -> _, 移除 =
@@ -199,7 +200,7 @@ public static class CursorPaginationHelper
             if (type == typeof(int) && int.TryParse(raw, out int intVal))
                 return (TKey)(object)intVal;
 
-            if (type == typeof(DateTime) && DateTime.TryParse(raw, out DateTime dateVal))
+            if (type == typeof(DateTime) && DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime dateVal))
                 return (TKey)(object)dateVal;
 
             // Types not listed above, or values that fail TryParse, fall through to ChangeType.

@@ -673,7 +673,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// <returns>未过滤的查询对象</returns>
     public ISugarQueryable<TEntity> AsQueryableNoFilter()
     {
-        return Context.Queryable<TEntity>();
+        return Context.Queryable<TEntity>().ClearFilter<ISoftDelete>();
     }
 
     #endregion
@@ -796,7 +796,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         {
             // 乐观锁未启用，直接更新
             var updateResult = await base.UpdateAsync(entity);
-            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, original));
             await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return updateResult ? 1 : 0;
         }
@@ -805,7 +805,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         if (SupportsVersion && entity is IVersion versionedEntity)
         {
             var result = await UpdateWithVersionCheckAsync(entity, versionedEntity);
-            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, original));
             await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return result;
         }
@@ -816,14 +816,14 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         {
             var tokenAttribute = tokenProperty.GetCustomAttribute<ConcurrencyTokenAttribute>();
             var result = await UpdateWithConcurrencyTokenAsync(entity, tokenProperty, tokenAttribute);
-            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, original));
             await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return result;
         }
 
         // 默认更新
         var noLockResult = await base.UpdateAsync(entity);
-        await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+        await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, original));
         await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
         return noLockResult ? 1 : 0;
     }
@@ -976,7 +976,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
             if (tokenAttribute?.AutoGenerate == true)
             {
                 // 生成新令牌并更新
-                var newToken = tokenAttribute.GenerateToken(currentToken);
+                var newToken = tokenAttribute.GenerateToken(originalToken);
                 tokenProperty.SetValue(entity, newToken);
             }
 
@@ -1080,13 +1080,13 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         if (SupportsVersion && entity is IVersion versionedEntity)
         {
             var result = await UpdateColumnsWithVersionCheckAsync(entity, columns, versionedEntity);
-            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, original));
             await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return result;
         }
 
         var updateResult = await Context.Updateable(entity).UpdateColumns(columns).ExecuteCommandAsync();
-        await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+        await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, original));
         await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
         return updateResult;
     }
@@ -1101,13 +1101,13 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         if (SupportsVersion && entity is IVersion versionedEntity)
         {
             var result = await UpdateIgnoreColumnsWithVersionCheckAsync(entity, ignoreColumns, versionedEntity);
-            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+            await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, original));
             await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
             return result;
         }
 
         var updateResult = await Context.Updateable(entity).IgnoreColumns(ignoreColumns).ExecuteCommandAsync();
-        await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, null));
+        await InvokeInterceptorsAsync(i => i.OnUpdatedAsync(entity, original));
         await InvokeSaveChangesAsync(false, AuditOperation.Update, [entity]);
         return updateResult;
     }

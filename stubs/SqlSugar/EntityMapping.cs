@@ -147,6 +147,7 @@ internal static class SugarValues
         var t = Nullable.GetUnderlyingType(type) ?? type;
         if (IsInteger(t)) return "INTEGER";
         if (t == typeof(float) || t == typeof(double)) return "REAL";
+        if (t == typeof(decimal)) return "DECIMAL";
         return t == typeof(byte[]) ? "BLOB" : "TEXT";
     }
 

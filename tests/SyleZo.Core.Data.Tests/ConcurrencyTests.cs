@@ -19,6 +19,14 @@ public class StampedDoc : BaseEntity
     public string? Stamp { get; set; }
 }
 
+public class RevisedDoc : BaseEntity
+{
+    public string Title { get; set; } = string.Empty;
+
+    [ConcurrencyToken(Strategy = ConcurrencyTokenGenerationStrategy.Version)]
+    public int Revision { get; set; }
+}
+
 public class RetryDoc : BaseEntityWithVersion, IConcurrencyAware
 {
     public static readonly List<int> Conflicts = [];
@@ -99,6 +107,24 @@ public class ConcurrencyTests
         Assert.Equal("first", stale.Stamp);
         await Assert.ThrowsAsync<DataConcurrencyException>(() => With<StampedDoc>(db, new() { ThrowDbUpdateConcurrencyException = false }).UpdateAsync(stale));
         Assert.Equal(1, await With<StampedDoc>(db, ConcurrencyOptions.Disabled).UpdateAsync(stale));
+    }
+
+    [Fact]
+    public async Task A_version_token_counts_up_and_refuses_stale_copies()
+    {
+        using var db = new TestDatabase(tables: typeof(RevisedDoc));
+        var repo = db.Repo<RevisedDoc>();
+        var doc = new RevisedDoc { Title = "a", Revision = 5 };
+        await repo.InsertAsync(doc);
+        var stale = (await repo.GetByIdAsync(doc.Id))!;
+
+        doc.Title = "newer";
+        Assert.Equal(1, await repo.UpdateAsync(doc));
+        Assert.Equal(6, (await repo.GetByIdAsync(doc.Id))!.Revision);
+
+        stale.Title = "stale";
+        await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => repo.UpdateAsync(stale));
+        Assert.Equal(("newer", 6), ((await repo.GetByIdAsync(doc.Id))!.Title, (await repo.GetByIdAsync(doc.Id))!.Revision));
     }
 
     [Fact]

@@ -19,6 +19,42 @@ public class InterceptorRegistrationTests
         int ISaveInterceptor.Order => 1;
     }
 
+    private sealed class ThirdInterceptor : NullSaveInterceptor, ISaveInterceptor
+    {
+        int ISaveInterceptor.Order => 3;
+    }
+
+    private sealed class NinthInterceptor : NullSaveInterceptor, ISaveInterceptor
+    {
+        int ISaveInterceptor.Order => 9;
+    }
+
+    [Fact]
+    public void A_registration_order_overrides_the_interceptors_own()
+    {
+        var builder = new InterceptorBuilder()
+            .AddFactory(_ => new ThirdInterceptor())
+            .AddSingleton(new NinthInterceptor(), order: 0);
+
+        Assert.Equal([typeof(NinthInterceptor), typeof(ThirdInterceptor)], builder.Build().Select(i => i.GetType()));
+        Assert.Equal([typeof(NinthInterceptor), typeof(ThirdInterceptor)], builder.BuildForEntity(typeof(Plain)).Select(i => i.GetType()));
+    }
+
+    [Fact]
+    public void An_added_instance_is_registered_under_its_own_type()
+    {
+        var manager = new InterceptorManager();
+        var events = new List<InterceptorChangedEventArgs>();
+        manager.InterceptorChanged += (_, e) => events.Add(e);
+
+        manager.AddInstance(new NinthInterceptor());
+
+        Assert.True(manager.HasInterceptor<NinthInterceptor>());
+        Assert.True(manager.Remove<NinthInterceptor>());
+        Assert.Equal(0, manager.Count);
+        Assert.Equal((InterceptorChangeType.Removed, typeof(NinthInterceptor)), (events[^1].ChangeType, events[^1].InterceptorType));
+    }
+
     [Fact]
     public void Builder_resolves_instances_factories_and_types_in_order()
     {

@@ -13,6 +13,14 @@ public class RecordingSaveInterceptor : NullSaveInterceptor, ISaveInterceptor
 
     public string? FailOn { get; set; }
 
+    public List<string?> UpdatedOriginals { get; } = [];
+
+    public Task OnUpdatedAsync<TEntity>(TEntity entity, TEntity original, CancellationToken cancellationToken = default) where TEntity : class
+    {
+        UpdatedOriginals.Add((original as Product)?.Name);
+        return Task.CompletedTask;
+    }
+
     public bool SupportsEntity(Type entityType) => entityType == typeof(Product);
 
     public Task PreSaveChangesAsync(SaveChangesContext context, CancellationToken cancellationToken = default) => Record("Pre", context);
@@ -82,6 +90,25 @@ public class MoveAndSaveHookTests
             "Pre Insert Product 1", "Post Insert Product 1", "Pre Insert Product 2", "Post Insert Product 2",
             "Pre Update Product 1", "Post Update Product 1", "Pre Delete Product 1", "Post Delete Product 1"
         ], hooks.Calls);
+    }
+
+    [Fact]
+    public async Task Update_hooks_receive_the_stored_row_from_before_the_update()
+    {
+        var hooks = new RecordingSaveInterceptor();
+        using var db = Create(hooks);
+        var repo = db.Repo<Product>();
+        var product = new Product { Name = "a" };
+        await repo.InsertAsync(product);
+
+        product.Name = "b";
+        await repo.UpdateAsync(product);
+        product.Name = "c";
+        await repo.UpdateColumnsAsync(product, p => p.Name);
+        product.Name = "d";
+        await repo.UpdateIgnoreColumnsAsync(product, p => p.Stock);
+
+        Assert.Equal(["a", "b", "c"], hooks.UpdatedOriginals);
     }
 
     [Fact]

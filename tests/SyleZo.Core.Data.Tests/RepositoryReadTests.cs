@@ -1,8 +1,16 @@
 using System.Linq.Expressions;
+using SyleZo.Core.Data.Entities;
 using SyleZo.Core.Data.Repositories;
 using SyleZo.Core.Dtos;
 
 namespace SyleZo.Core.Data.Tests;
+
+public class Shipment : BaseEntity
+{
+    public int Number { get; set; }
+
+    public DateTime ShippedAt { get; set; }
+}
 
 public class RepositoryReadTests
 {
@@ -45,6 +53,18 @@ public class RepositoryReadTests
     }
 
     [Fact]
+    public async Task AsQueryableNoFilter_shows_soft_deleted_rows_under_the_default_filter()
+    {
+        using var db = new TestDatabase(tables: typeof(Product));
+        var repo = (SqlSugarRepositoryBase<Product>)db.Repo<Product>();
+        await repo.InsertBatchAsync([new Product { Name = "kept" }, new Product { Name = "gone" }]);
+        await repo.SoftDeleteAsync(p => p.Name == "gone");
+
+        Assert.Equal(["kept"], (await repo.AsQueryable().ToListAsync()).Select(p => p.Name));
+        Assert.Equal(["gone", "kept"], (await repo.AsQueryableNoFilter().ToListAsync()).Select(p => p.Name).Order());
+    }
+
+    [Fact]
     public async Task Offset_paging_corrects_bad_arguments_and_maps_pages()
     {
         using var db = new TestDatabase(tables: typeof(Tag));
@@ -66,29 +86,36 @@ public class RepositoryReadTests
     [Fact]
     public async Task Cursor_paging_walks_a_table_to_its_end_in_both_directions()
     {
-        using var db = new TestDatabase(tables: typeof(Tag));
+        using var db = new TestDatabase(tables: [typeof(Tag), typeof(Shipment)]);
         var repo = db.Repo<Tag>();
         await repo.InsertBatchAsync(Tags(1, 7));
         Expression<Func<Tag, object>> bySeq = t => t.Seq;
 
-        async Task<List<int>> Walk(Func<string?, Task<CursorPagedOutput<Tag>>> page)
+        async Task<List<int>> Walk<T>(Func<string?, Task<CursorPagedOutput<T>>> page, Func<T, int> key)
         {
             var seen = new List<int>();
             string? cursor = null;
             do
             {
                 var result = await page(cursor);
-                seen.AddRange(result.Items.Select(t => t.Seq));
+                seen.AddRange(result.Items.Select(key));
                 Assert.Equal(result.HasMore, result.NextCursor != null);
                 cursor = result.NextCursor;
             } while (cursor != null);
             return seen;
         }
 
-        Assert.Equal(Enumerable.Range(1, 7), await Walk(c => repo.GetCursorPagedListAsync(c, 3, bySeq)));
-        Assert.Equal([7, 6, 5, 4, 3, 2, 1], await Walk(c => repo.GetCursorPagedListAsync(c, 3, bySeq, ascending: false)));
-        Assert.Equal(Enumerable.Range(1, 7), await Walk(c => repo.GetCursorPagedListAsync<int>(c, 3, t => t.Seq)));
-        Assert.Equal([7, 6, 5, 4, 3], await Walk(c => repo.GetCursorPagedListAsync<int>(c, 2, t => t.Seq, t => t.Seq > 2, ascending: false)));
+        Assert.Equal(Enumerable.Range(1, 7), await Walk(c => repo.GetCursorPagedListAsync(c, 3, bySeq), t => t.Seq));
+        Assert.Equal([7, 6, 5, 4, 3, 2, 1], await Walk(c => repo.GetCursorPagedListAsync(c, 3, bySeq, ascending: false), t => t.Seq));
+        Assert.Equal(Enumerable.Range(1, 7), await Walk(c => repo.GetCursorPagedListAsync<int>(c, 3, t => t.Seq), t => t.Seq));
+        Assert.Equal([7, 6, 5, 4, 3], await Walk(c => repo.GetCursorPagedListAsync<int>(c, 2, t => t.Seq, t => t.Seq > 2, ascending: false), t => t.Seq));
+
+        var shipments = db.Repo<Shipment>();
+        var start = new DateTime(2026, 12, 14, 9, 0, 0);
+        int[] tenths = [3, 8, 12, 21, 26, 30, 35];
+        await shipments.InsertBatchAsync(tenths.Select((t, i) => new Shipment { Number = 10 * (i + 1), ShippedAt = start.AddMilliseconds(100 * t) }).ToList());
+        Assert.Equal([10, 20, 30, 40, 50, 60, 70], await Walk(c => shipments.GetCursorPagedListAsync<DateTime>(c, 3, s => s.ShippedAt), s => s.Number));
+        Assert.Equal([70, 60, 50, 40, 30, 20, 10], await Walk(c => shipments.GetCursorPagedListAsync<DateTime>(c, 3, s => s.ShippedAt, ascending: false), s => s.Number));
 
         Assert.Equal([1, 2, 3], (await repo.GetCursorPagedListAsync("not a cursor!", 3, bySeq)).Items.Select(t => t.Seq));
         Assert.Equal([1, 2, 3], (await repo.GetCursorPagedListAsync<int>("not a cursor!", 3, t => t.Seq)).Items.Select(t => t.Seq));

@@ -111,7 +111,7 @@ public class RepositoryWriteOperationTests
     [Fact]
     public async Task Transactions_commit_or_roll_back_and_raw_sql_takes_parameters()
     {
-        using var db = new TestDatabase(tables: typeof(Tag));
+        using var db = new TestDatabase(tables: [typeof(Tag), typeof(Product)]);
         var repo = db.Repo<Tag>();
 
         Assert.Equal(2, await repo.UseTransactionAsync(async () => await repo.InsertBatchAsync(Tags(1, 2))));
@@ -124,6 +124,10 @@ public class RepositoryWriteOperationTests
 
         Assert.Equal(1, await repo.SqlExecuteAsync("UPDATE Tag SET Name = @name WHERE Seq = @seq", new { name = "renamed", seq = 2 }));
         Assert.Equal("renamed", Assert.Single(await repo.SqlQueryAsync("SELECT * FROM Tag WHERE Seq > @min", new { min = 1 })).Name);
+
+        var products = db.Repo<Product>();
+        await products.InsertBatchAsync([new Product { Price = 3 }, new Product { Price = 27.5m }, new Product { Price = 41 }]);
+        Assert.Equal([27.5m, 41m], (await products.SqlQueryAsync("SELECT * FROM Product WHERE Price > @min", new { min = 20 })).Select(p => p.Price).Order());
     }
 
     [Fact]
