@@ -1,3 +1,4 @@
+using System.Reflection;
 using SyleZo.Core.Logging;
 
 using Microsoft.AspNetCore.Mvc.Controllers;
@@ -108,9 +109,7 @@ public class UnitOfWorkFilter : IAsyncActionFilter, IOrderedFilter
         // The action method's own attribute comes first; endpoint metadata, where the controller's
         // stands before the action's, is the fallback.
         UnitOfWorkAttribute? actionAttr = (context.ActionDescriptor as ControllerActionDescriptor)?.MethodInfo
-            .GetCustomAttributes(typeof(UnitOfWorkAttribute), true)
-            .OfType<UnitOfWorkAttribute>()
-            .FirstOrDefault();
+            .GetCustomAttribute<UnitOfWorkAttribute>();
 
         if (actionAttr != null) return actionAttr;
 

@@ -124,7 +124,8 @@ public class ConcurrencyTests
 
         stale.Title = "stale";
         await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => repo.UpdateAsync(stale));
-        Assert.Equal(("newer", 6), ((await repo.GetByIdAsync(doc.Id))!.Title, (await repo.GetByIdAsync(doc.Id))!.Revision));
+        var stored = (await repo.GetByIdAsync(doc.Id))!;
+        Assert.Equal(("newer", 6), (stored.Title, stored.Revision));
     }
 
     [Fact]
