@@ -40,6 +40,8 @@ internal static class ExpressionCache
     public static Func<TSource, TResult> GetOrCompile<TSource, TResult>(
         Expression<Func<TSource, TResult>> expression)
     {
+        if (CapturesValues(expression)) return expression.Compile();
+
         // The key is built from the lambda's delegate type and its ToString text. That formatting
         // runs on every call, even when the cache already holds a delegate.
         var key = CreateCacheKey(expression);
@@ -59,6 +61,8 @@ internal static class ExpressionCache
     public static Func<TSource, int, TResult> GetOrCompileWithIndex<TSource, TResult>(
         Expression<Func<TSource, int, TResult>> expression)
     {
+        if (CapturesValues(expression)) return expression.Compile();
+
         // The delegate type is part of the key. A plain lambda and an indexed lambda with similar
         // text never share an entry.
         var key = CreateCacheKey(expression);
@@ -127,6 +131,8 @@ internal static class ExpressionCache
     public static void Precompile<TSource, TResult>(
         Expression<Func<TSource, TResult>> expression)
     {
+        if (CapturesValues(expression)) return;
+
         var key = CreateCacheKey(expression);
 
         // Compile runs before TryAdd, even when the key is already cached. In that case the new
@@ -176,6 +182,27 @@ internal static class ExpressionCache
         // 使用表达式类型和字符串表示作为缓存 Key
         // toString() 对于相同结构的表达式返回相同结果
         return new ExpressionCacheKey(expression);
+    }
+
+    /// <summary>
+    /// 表达式是否引用了捕获的变量或对象：其字符串表示不含这些值，不能按字符串缓存
+    /// </summary>
+    private static bool CapturesValues(LambdaExpression expression)
+    {
+        var finder = new CapturedValueFinder();
+        finder.Visit(expression);
+        return finder.Found;
+    }
+
+    private sealed class CapturedValueFinder : ExpressionVisitor
+    {
+        public bool Found { get; private set; }
+
+        protected override Expression VisitConstant(ConstantExpression node)
+        {
+            Found |= node.Value is { } value && value is not (string or decimal or Enum) && !value.GetType().IsPrimitive;
+            return node;
+        }
     }
 }
 

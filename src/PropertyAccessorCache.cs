@@ -66,9 +66,10 @@ internal static class PropertyAccessorCache
     public static TProperty GetValue<T, TProperty>(T instance, Expression<Func<T, TProperty>> expression)
         where T : class
     {
-        // Unlike the untyped overload, this key uses the static T, not instance.GetType().
+        // Unlike the untyped overload, this key uses the static T, not instance.GetType(), and
+        // holds the result type too through the delegate type Func<T, TProperty>.
         var propertyName = GetPropertyName(expression);
-        var key = new PropertyAccessorKey(typeof(T), propertyName);
+        var key = new PropertyAccessorKey(typeof(Func<T, TProperty>), propertyName);
 
         // This cache is kept apart from _getterCache because its entries are Func<T, TProperty>,
         // not Func<object, object>.
@@ -152,7 +153,8 @@ internal static class PropertyAccessorCache
         // Looking the property up by name throws ArgumentException when no such property exists.
         // Field names taken from GetPropertyName fail here.
         var propertyAccess = Expression.Property(instanceParam, propertyName);
-        var lambda = Expression.Lambda<Func<T, TProperty>>(propertyAccess, instanceParam);
+        // The conversion boxes a value-type property read as object, e.g. x => (object)x.Id.
+        var lambda = Expression.Lambda<Func<T, TProperty>>(Expression.Convert(propertyAccess, typeof(TProperty)), instanceParam);
 
         return lambda.Compile();
     }

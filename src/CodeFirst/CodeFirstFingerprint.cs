@@ -43,7 +43,7 @@ public class CodeFirstFingerprint : ICodeFirstFingerprint
                                    .ToList();
         foreach (var idx in indexAttrs.OrderBy(i => i.IndexName))
         {
-            sb.Append($"|IDX:{idx.IndexName},U:{idx.IsUnique}");
+            sb.Append($"|IDX:{idx.IndexName},F:{string.Join(",", idx.IndexFields.Select(f => $"{f.Key} {f.Value}"))},U:{idx.IsUnique}");
         }
 
         // 4. 公共属性（按名称排序，保证确定性）

@@ -130,22 +130,26 @@ public class CodeFirstHostedService : IHostedService
         // load later are not found.
         foreach (var assembly in assemblies)
         {
+            Type?[] loadedTypes;
             try
             {
-                // 查找实现 IEntity 接口的类型
-                var types = assembly.GetTypes()
-                    .Where(t => t is { IsClass: true, IsAbstract: false })
-                    .Where(t => t.GetInterfaces().Any(i =>
-                        i.IsGenericType &&
-                        i.GetGenericTypeDefinition() == typeof(Entities.IEntity<>)))
-                    .ToArray();
-
-                entityTypes.AddRange(types);
+                loadedTypes = assembly.GetTypes();
             }
-            catch (ReflectionTypeLoadException)
+            catch (ReflectionTypeLoadException ex)
             {
-                // 忽略无法加载的程序集
+                // 忽略无法加载的类型，保留其余类型
+                loadedTypes = ex.Types;
             }
+
+            // 查找实现 IEntity 接口的类型
+            var types = loadedTypes.OfType<Type>()
+                .Where(t => t is { IsClass: true, IsAbstract: false })
+                .Where(t => t.GetInterfaces().Any(i =>
+                    i.IsGenericType &&
+                    i.GetGenericTypeDefinition() == typeof(Entities.IEntity<>)))
+                .ToArray();
+
+            entityTypes.AddRange(types);
         }
 
         Log.Debug<CodeFirstHostedService>("扫描发现实体类型: {Count} 个", entityTypes.Count);

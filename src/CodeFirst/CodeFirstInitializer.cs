@@ -51,6 +51,14 @@ public partial class CodeFirstInitializer
 
         try
         {
+            // 创建数据库（如果配置启用）
+            if (_options.CreateDatabase)
+            {
+                Log.Debug<CodeFirstInitializer>("[CodeFirst] 正在创建数据库（如果不存在）...");
+                _db.DbMaintenance.CreateDatabase();
+                Log.Information<CodeFirstInitializer>("[CodeFirst] 数据库创建/检查完成");
+            }
+
             // 测试数据库连接
             Log.Debug<CodeFirstInitializer>("[CodeFirst] 正在验证数据库连接...");
             if (!TestDatabaseConnection())
@@ -64,14 +72,6 @@ public partial class CodeFirstInitializer
             }
 
             Log.Debug<CodeFirstInitializer>("[CodeFirst] 数据库连接成功");
-
-            // 创建数据库（如果配置启用）
-            if (_options.CreateDatabase)
-            {
-                Log.Debug<CodeFirstInitializer>("[CodeFirst] 正在创建数据库（如果不存在）...");
-                _db.DbMaintenance.CreateDatabase();
-                Log.Information<CodeFirstInitializer>("[CodeFirst] 数据库创建/检查完成");
-            }
 
             // 过滤实体类型 - 使用 ToList() 避免多次迭代
             var filteredEntities = FilterEntityTypes(entityTypes).ToList();

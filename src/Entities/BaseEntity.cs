@@ -6,7 +6,7 @@ namespace SyleZo.Core.Data.Entities
     /// <summary>
     /// 实体基类（带审计和索引）
     /// </summary>
-    [SugarIndex("idx_created_at", nameof(CreatedAt), OrderByType.Desc)]
+    [SugarIndex("idx_{table}_created_at", nameof(CreatedAt), OrderByType.Desc)]
     public abstract class BaseEntity : IEntity<Guid>
     {
         /// <summary>
@@ -151,7 +151,7 @@ namespace SyleZo.Core.Data.Entities
     /// - 更适合分布式系统和高并发场景
     /// - 主键自动生成，无需手动设置
     /// </summary>
-    [SugarIndex("idx_created_at", nameof(CreatedAt), OrderByType.Desc)]
+    [SugarIndex("idx_{table}_created_at", nameof(CreatedAt), OrderByType.Desc)]
     public abstract class BaseEntityLong : IEntity<long>
     {
         /// <summary>

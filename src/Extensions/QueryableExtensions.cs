@@ -80,10 +80,10 @@ public static class QueryableFilterExtensions
                 
                 var parameter = Expression.Parameter(typeof(T), "x");
                 var propExpr = Expression.Property(parameter, property);
-                // Convert.ChangeType throws on text that does not parse, such as "abc" for an int,
-                // and on nullable property types.
-                var value = Convert.ChangeType(item.Value, property.PropertyType);
-                var constant = Expression.Constant(value);
+                // Convert.ChangeType throws on text that does not parse, such as "abc" for an int.
+                // A nullable property takes its underlying type's value, typed as the property.
+                var value = Convert.ChangeType(item.Value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
+                var constant = Expression.Constant(value, property.PropertyType);
                 var equal = Expression.Equal(propExpr, constant);
                 
                 var lambda = Expression.Lambda<Func<T, bool>>(equal, parameter);
@@ -172,8 +172,8 @@ public static class QueryableFilterExtensions
             var propExpr = Expression.Property(param, property);
             // The value is converted before the operator is read, so a bad value throws even for
             // CONTAINS.
-            var value = Convert.ChangeType(condition.Value, property.PropertyType);
-            var constant = Expression.Constant(value);
+            var value = Convert.ChangeType(condition.Value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
+            var constant = Expression.Constant(value, property.PropertyType);
 
             Expression expr = condition.Operator.ToUpper() switch
             {

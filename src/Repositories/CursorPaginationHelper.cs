@@ -204,8 +204,8 @@ public static class CursorPaginationHelper
                 return (TKey)(object)dateVal;
 
             // Types not listed above, or values that fail TryParse, fall through to ChangeType.
-            // Format and cast failures are caught below and yield null, so a bad cursor means
-            // starting from the first page. Other exception types are not caught here.
+            // Format, cast and overflow failures are caught below and yield null, so a bad cursor
+            // means starting from the first page. Other exception types are not caught here.
             return (TKey)Convert.ChangeType(raw, type);
         }
         catch (FormatException)
@@ -217,6 +217,10 @@ public static class CursorPaginationHelper
             return null;
         }
         catch (InvalidCastException)
+        {
+            return null;
+        }
+        catch (OverflowException)
         {
             return null;
         }

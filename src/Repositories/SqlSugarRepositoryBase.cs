@@ -543,17 +543,23 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
                     // The constant is typed as the property type, including Nullable<T>, so
                     // GreaterThan and LessThan get matching operand types.
                     var constantValue = Expression.Constant(System.Text.Json.JsonSerializer.Deserialize(cursorJson, propertyType), property.Type);
+                    // 字符串没有比较运算符，改为比较 CompareTo 的结果与 0
+                    var isString = property.Type == typeof(string);
+                    Expression left = isString
+                        ? Expression.Call(property, typeof(string).GetMethod(nameof(string.CompareTo), [typeof(string)])!, constantValue)
+                        : property;
+                    Expression right = isString ? Expression.Constant(0) : constantValue;
                     
                     Expression<Func<TEntity, bool>> cursorWhere;
                     if (ascending)
                     {
                         cursorWhere = Expression.Lambda<Func<TEntity, bool>>(
-                            Expression.GreaterThan(property, constantValue), parameter);
+                            Expression.GreaterThan(left, right), parameter);
                     }
                     else
                     {
                         cursorWhere = Expression.Lambda<Func<TEntity, bool>>(
-                            Expression.LessThan(property, constantValue), parameter);
+                            Expression.LessThan(left, right), parameter);
                     }
                     
                     query = query.Where(cursorWhere);
@@ -931,9 +937,8 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
 
             // 重试
             retryCount++;
-            // Waits first, then copies every readable and writable property from the row loaded
-            // above over the caller's entity. Unsaved changes on the entity are replaced by
-            // database values, including Version, and the next pass retries with those values.
+            // Waits first, then takes the stored Version from the row loaded above. The caller's
+            // changes are kept, and the next pass writes them against that version.
             await Task.Delay(CalculateRetryDelay(concurrencyAware, retryCount));
             RefreshEntityFromDatabase(entity, existingEntity!);
         }
@@ -1396,13 +1401,14 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     }
 
     /// <summary>
-    /// 从数据库刷新实体数据（用于并发冲突后重试）
+    /// 从数据库刷新实体的版本号和并发令牌，保留调用方的修改（用于并发冲突后重试）
     /// </summary>
     private static void RefreshEntityFromDatabase(TEntity target, TEntity source)
     {
         foreach (var property in typeof(TEntity).GetProperties(BindingFlags.Public | BindingFlags.Instance))
         {
-            if (property.CanRead && property.CanWrite)
+            if (property.CanRead && property.CanWrite &&
+                (target is IVersion && property.Name == nameof(IVersion.Version) || property.IsDefined(typeof(ConcurrencyTokenAttribute))))
             {
                 var value = property.GetValue(source);
                 property.SetValue(target, value);

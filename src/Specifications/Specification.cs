@@ -134,8 +134,8 @@ public abstract class Specification<T>
         // be merged into a single lambda otherwise.
         var param = Expression.Parameter(typeof(T), "x");
 
-        Expression left = new ParameterReplacer(param).Visit(thisCriteria.Body);
-        Expression right = new ParameterReplacer(param).Visit(otherCriteria.Body);
+        Expression left = new ParameterReplacer(thisCriteria.Parameters[0], param).Visit(thisCriteria.Body);
+        Expression right = new ParameterReplacer(otherCriteria.Parameters[0], param).Visit(otherCriteria.Body);
 
         var combinedBody = Expression.AndAlso(left, right);
 
@@ -166,8 +166,8 @@ public abstract class Specification<T>
 
         var param = Expression.Parameter(typeof(T), "x");
 
-        Expression left = new ParameterReplacer(param).Visit(thisCriteria.Body);
-        Expression right = new ParameterReplacer(param).Visit(otherCriteria.Body);
+        Expression left = new ParameterReplacer(thisCriteria.Parameters[0], param).Visit(thisCriteria.Body);
+        Expression right = new ParameterReplacer(otherCriteria.Parameters[0], param).Visit(otherCriteria.Body);
 
         var combinedBody = Expression.OrElse(left, right);
 
@@ -193,20 +193,22 @@ public abstract class Specification<T>
     /// </summary>
     private class ParameterReplacer : ExpressionVisitor
     {
+        private readonly ParameterExpression _oldParam;
         private readonly ParameterExpression _newParam;
 
-        public ParameterReplacer(ParameterExpression newParam)
+        public ParameterReplacer(ParameterExpression oldParam, ParameterExpression newParam)
         {
+            _oldParam = oldParam;
             _newParam = newParam;
         }
 
         /// <summary>
-        /// Every parameter node is replaced, which is correct here only because each criteria
-        /// lambda has exactly one parameter.
+        /// Only the criteria's own parameter is replaced; parameters of nested lambdas, such as
+        /// the one of an Any predicate, stay as they are.
         /// </summary>
         protected override Expression VisitParameter(ParameterExpression node)
         {
-            return _newParam;
+            return node == _oldParam ? _newParam : node;
         }
     }
 

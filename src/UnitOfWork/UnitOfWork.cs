@@ -98,13 +98,13 @@ public class UnitOfWork : IUnitOfWork
         // 如果需要分布式事务，使用 TransactionScope
         if (attribute?.UseAmbientTransaction == true)
         {
-            // Timeout is TimeoutSeconds when set, otherwise one minute. For example,
+            // Timeout is TimeoutSeconds when above zero, otherwise one minute. For example,
             // TimeoutSeconds = 30 gives a 30-second scope.
             var options = new TransactionOptions
             {
                 IsolationLevel = MapIsolationLevel(isolationLevel),
-                Timeout = attribute.TimeoutSeconds.HasValue
-                    ? TimeSpan.FromSeconds(attribute.TimeoutSeconds.Value)
+                Timeout = attribute.TimeoutSeconds > 0
+                    ? TimeSpan.FromSeconds(attribute.TimeoutSeconds)
                     : TimeSpan.FromMinutes(1)
             };
 
@@ -171,8 +171,8 @@ public class UnitOfWork : IUnitOfWork
             var options = new TransactionOptions
             {
                 IsolationLevel = MapIsolationLevel(isolationLevel),
-                Timeout = attribute.TimeoutSeconds.HasValue
-                    ? TimeSpan.FromSeconds(attribute.TimeoutSeconds.Value)
+                Timeout = attribute.TimeoutSeconds > 0
+                    ? TimeSpan.FromSeconds(attribute.TimeoutSeconds)
                     : TimeSpan.FromMinutes(1)
             };
 

@@ -30,9 +30,9 @@ public class UnitOfWorkAttribute : Attribute
     public IsolationLevel? IsolationLevel { get; set; }
 
     /// <summary>
-    /// 事务超时时间（秒）
+    /// 事务超时时间（秒），0 表示使用默认值
     /// </summary>
-    public int? TimeoutSeconds { get; set; }
+    public int TimeoutSeconds { get; set; }
 
     /// <summary>
     /// 回滚时捕获的异常类型（包含子类）

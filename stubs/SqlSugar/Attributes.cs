@@ -39,10 +39,12 @@ public class SugarIndexAttribute : Attribute
     public SugarIndexAttribute(string indexName, string fieldName, OrderByType sortType, bool isUnique = false)
     {
         IndexName = indexName;
+        IndexFields = new Dictionary<string, OrderByType> { [fieldName] = sortType };
         IsUnique = isUnique;
     }
 
     public string IndexName { get; set; }
+    public Dictionary<string, OrderByType> IndexFields { get; set; }
     public bool IsUnique { get; set; }
 }
 

@@ -141,7 +141,7 @@ public class ConcurrencyTests
         stale.Title = "mine";
         Assert.Equal(1, await repo.UpdateAsync(stale));
         Assert.Equal([0], RetryDoc.Conflicts);
-        Assert.Equal((3, "stored"), (stale.Version, (await repo.GetByIdAsync(doc.Id))!.Title));
+        Assert.Equal((3, "mine"), (stale.Version, (await repo.GetByIdAsync(doc.Id))!.Title));
 
         RetryDoc.Conflicts.Clear();
         RetryDoc.OnConflict = () => db.Get<ISqlSugarClient>().Ado.ExecuteCommand("UPDATE RetryDoc SET Version = Version + 1");

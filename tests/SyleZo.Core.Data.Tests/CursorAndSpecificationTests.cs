@@ -26,6 +26,8 @@ public class CursorAndSpecificationTests
     private sealed class Item
     {
         public int Value { get; set; }
+
+        public int[] Parts { get; set; } = [];
     }
 
     private sealed class PagedSpec : Specification<Item>
@@ -47,6 +49,9 @@ public class CursorAndSpecificationTests
         Assert.True(or(new Item { Value = 4 }));
         Assert.True(or(new Item { Value = 13 }));
         Assert.False(or(new Item { Value = 3 }));
+        var bigWithLargerPart = big.And(Specification<Item>.Create(i => i.Parts.Any(p => p > i.Value))).Criteria!.Compile();
+        Assert.True(bigWithLargerPart(new Item { Value = 12, Parts = [1, 13] }));
+        Assert.False(bigWithLargerPart(new Item { Value = 12, Parts = [12] }));
 
         var paged = new PagedSpec(3, 20);
         Assert.Same(big, paged.And(big));

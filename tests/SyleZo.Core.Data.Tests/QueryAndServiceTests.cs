@@ -83,6 +83,8 @@ public class QueryAndServiceTests
         Assert.Equal(["cherry"], await Names(new BaseFilter { Filter = Group(null, ("Price", "GTE", "3"), ("Stock", "LTE", "5"), ("Name", "NEQ", "x")) }));
         Assert.Equal(["apple", "banana"], (await Names(new BaseFilter { Filter = Group("or", ("Price", "LT", "2"), ("Name", "CONTAINS", "ppl")) })).Order());
         Assert.Equal(["banana", "cherry"], (await Names(new BaseFilter { Filter = Group("OR", ("Price", "GT", "5"), ("Stock", "EQ", "0")) })).Order());
+        Assert.Empty(await Names(new BaseFilter { Search = [new() { Field = "DeletedAt", Value = "2000-01-01" }] }));
+        Assert.Equal(3, (await Names(new BaseFilter { Filter = Group(null, ("DeletedAt", "NEQ", "2000-01-01")) })).Count);
 
         var now = DateTime.UtcNow;
         Assert.Equal(["cherry", "apple", "banana"], await Names(new BasePageFilter { StartTime = now.AddMinutes(-5), EndTime = now.AddMinutes(5), OrderBy = "price", IsDescending = true }));

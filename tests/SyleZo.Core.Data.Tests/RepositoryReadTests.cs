@@ -109,6 +109,9 @@ public class RepositoryReadTests
         Assert.Equal([7, 6, 5, 4, 3, 2, 1], await Walk(c => repo.GetCursorPagedListAsync(c, 3, bySeq, ascending: false), t => t.Seq));
         Assert.Equal(Enumerable.Range(1, 7), await Walk(c => repo.GetCursorPagedListAsync<int>(c, 3, t => t.Seq), t => t.Seq));
         Assert.Equal([7, 6, 5, 4, 3], await Walk(c => repo.GetCursorPagedListAsync<int>(c, 2, t => t.Seq, t => t.Seq > 2, ascending: false), t => t.Seq));
+        Expression<Func<Tag, object>> byName = t => t.Name;
+        var firstByName = await repo.GetCursorPagedListAsync(null, 3, byName);
+        Assert.Equal([4, 5, 6], (await repo.GetCursorPagedListAsync(firstByName.NextCursor, 3, byName)).Items.Select(t => t.Seq));
 
         var shipments = db.Repo<Shipment>();
         var start = new DateTime(2026, 12, 14, 9, 0, 0);

@@ -24,7 +24,7 @@ public class TagsController(ISqlSugarRepository<Tag> repository, ISqlSugarClient
     }
 
     [HttpPost("typed/{name}")]
-    [UnitOfWork(RollbackExceptionTypes = new[] { typeof(ArgumentException) })]
+    [UnitOfWork(RollbackExceptionTypes = new[] { typeof(ArgumentException) }, TimeoutSeconds = 30)]
     public async Task CreateTyped(string name, [FromQuery] bool argument = false)
     {
         await repository.InsertAsync(new Tag { Name = name });
