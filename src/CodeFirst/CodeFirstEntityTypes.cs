@@ -68,7 +68,7 @@ public class CodeFirstEntityTypes
         return new CodeFirstEntityTypes(types);
     }
 
-    private static IEnumerable<Type> SafeGetTypes(Assembly assembly)
+    internal static IEnumerable<Type> SafeGetTypes(Assembly assembly)
     {
         try
         {

@@ -130,19 +130,8 @@ public class CodeFirstHostedService : IHostedService
         // load later are not found.
         foreach (var assembly in assemblies)
         {
-            Type?[] loadedTypes;
-            try
-            {
-                loadedTypes = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                // 忽略无法加载的类型，保留其余类型
-                loadedTypes = ex.Types;
-            }
-
-            // 查找实现 IEntity 接口的类型
-            var types = loadedTypes.OfType<Type>()
+            // 查找实现 IEntity 接口的类型（无法加载的类型被跳过，其余类型保留）
+            var types = CodeFirstEntityTypes.SafeGetTypes(assembly)
                 .Where(t => t is { IsClass: true, IsAbstract: false })
                 .Where(t => t.GetInterfaces().Any(i =>
                     i.IsGenericType &&
