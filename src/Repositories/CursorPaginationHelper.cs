@@ -34,7 +34,7 @@ public static class CursorPaginationHelper
         where TEntity : class, new()
         where TKey : struct
     {
-        // 01 限制pageSize
+        // 限制pageSize
         if (pageSize < 1)
         {
             // A non-positive page size becomes 10, and anything above 1000 is capped at 1000.
@@ -46,13 +46,13 @@ public static class CursorPaginationHelper
             pageSize = 1000;
         }
 
-        // 02 应用附加查询条件
+        // 应用附加查询条件
         if (where != null)
         {
             query = query.Where(where);
         }
 
-        // 03 游标条件
+        // 游标条件
         TKey? decodedCursor = DecodeCursor<TKey>(cursor);
         if (decodedCursor.HasValue)
         {
@@ -62,14 +62,14 @@ public static class CursorPaginationHelper
             query = query.Where(cursorCondition);
         }
 
-        // 04 添加排序
+        // 添加排序
         string fieldName = (cursorField.Body as MemberExpression)?.Member.Name ?? "Id";
         ParameterExpression param = cursorField.Parameters[0];
         Expression<Func<TEntity, object>> orderBy = Expression.Lambda<Func<TEntity, object>>(Expression.Convert(Expression.Property(param, fieldName), typeof(object)), param);
 
         query = ascending ? query.OrderBy(orderBy) : query.OrderByDescending(orderBy);
 
-        // 05 执行查询（多取一条用于判断是否有下一页）
+        // 执行查询（多取一条用于判断是否有下一页）
         List<TEntity> items = await query.Take(pageSize + 1).ToListAsync();
         // One extra row is fetched to learn whether another page exists. Example: pageSize 20
         // fetches 21 rows, and if 21 come back, hasMore is true and 20 are returned.
@@ -80,7 +80,7 @@ public static class CursorPaginationHelper
             items = items.Take(pageSize).ToList();
         }
 
-        // 06 生成下一页游标
+        // 生成下一页游标
         string? nextCursor = null;
         // The next cursor is the last returned row's key. It stays null on the final page.
         if (hasMore && items.Count > 0)
