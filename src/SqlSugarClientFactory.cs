@@ -36,7 +36,7 @@ public class SqlSugarClientFactory : ISqlSugarClientFactory
     public ISqlSugarClient CreateClient(string? configId = null)
     {
         // A null configId falls back to "Main". HasConnection below passes null on as it is.
-        return _tenant.GetConnectionScope(configId ?? "Main");
+        return _tenant.GetConnectionScope(configId ?? SqlSugarConst.MainConfigId);
     }
 
     /// <inheritdoc />

@@ -233,7 +233,7 @@ public class CodeFirstFingerprint : ICodeFirstFingerprint
 /// <summary>
 /// CodeFirst 指纹缓存实体（存储在目标数据库的 Sys_CodeFirst_Cache 表中）
 /// </summary>
-[SugarTable("Sys_CodeFirst_Cache")]
+[SugarTable(SqlSugarConst.CodeFirstCacheTable)]
 public class CodeFirstCacheEntry
 {
     /// <summary>

@@ -19,7 +19,7 @@ public class DatabaseOptions : IConfigurableOptions, IConfigurableOptions<Databa
     public ProviderType DbType { get; set; }
 
     [Range(1, 300, ErrorMessage = "命令超时时间必须在 1-300 秒之间")]
-    public int CommandTimeout { get; set; } = 30;
+    public int CommandTimeout { get; set; } = SqlSugarConst.DefaultCommandTimeout;
 
     [Range(1, 60, ErrorMessage = "连接超时时间必须在 1-60 秒之间")]
     public int ConnectionTimeout { get; set; } = 30;

@@ -29,7 +29,7 @@ public static class DataExtensions
     /// <summary>
     /// 慢查询阈值（毫秒）
     /// </summary>
-    private const int SlowQueryThresholdMs = 500;
+    private const int SlowQueryThresholdMs = SqlSugarConst.DefaultSlowQueryThreshold;
 
     /// <summary>
     /// 添加 SyleZo 数据库服务

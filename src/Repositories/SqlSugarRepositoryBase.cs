@@ -298,7 +298,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     #endregion
 
     /// <summary>当前配置标识(用于多数据库连接)</summary>
-    protected string CurrentConfigId { get; private set; } = "Main";
+    protected string CurrentConfigId { get; private set; } = SqlSugarConst.MainConfigId;
 
     /// <summary>构造函数，支持注入当前用户 + 拦截器</summary>
     public SqlSugarRepositoryBase(
@@ -663,7 +663,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         var query = Context.Queryable<TEntity>();
 
         // 如果实体支持软删除，添加过滤条件
-        if (typeof(ISoftDelete).IsAssignableFrom(typeof(TEntity)))
+        if (SupportsSoftDelete)
         {
             // Raw column name "IsDeleted" is used here rather than a mapped name. It only works
             // where the column is literally called that.

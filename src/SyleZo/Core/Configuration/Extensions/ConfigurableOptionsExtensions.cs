@@ -24,7 +24,7 @@ public static class ConfigurableOptionsExtensions
         services.AddOptions<TOptions>()
             .Configure<IServiceProvider>((options, provider) => provider.GetService<IConfiguration>()?.GetSection(section).Bind(options));
 
-        if (((IConfigurableOptions<TOptions>)new TOptions()).ValidatorType is { } validatorType)
+        if (new TOptions().ValidatorType is { } validatorType)
         {
             services.TryAddEnumerable(ServiceDescriptor.Singleton(typeof(IValidateOptions<TOptions>), validatorType));
         }
