@@ -18,7 +18,7 @@ public interface ICodeFirstFingerprint
     string ComputeFingerprint(Type entityType);
 
     /// <summary>
-    /// 确认缓存表已存在（与 ECodeFirst 目标库同库）
+    /// 确认缓存表已存在（与 CodeFirst 目标库同库）
     /// </summary>
     /// <param name="db">目标库 SqlSugarClient</param>
     /// <returns>true=缓存表可用，false=缓存表无法使用（将降级为传统扫描）</returns>

@@ -8,7 +8,7 @@ namespace SyleZo.Core.Data.Configuration;
 /// <code>
 /// var options = new DatabaseOptions
 /// {
-///     ProviderType = ProviderType.PostgreSQL
+///     DbType = ProviderType.PostgreSQL
 /// };
 /// </code>
 /// </example>

@@ -1138,7 +1138,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
         // 如果实体有版本号字段，需要逐个检查并发
         if (SupportsVersion)
         {
-            var totalAffected = await UpdateBatchWithVersionParallelAsync(entities);
+            var totalAffected = await UpdateBatchWithVersionSequentialAsync(entities);
             await InvokeBatchInterceptorsAsync(i => i.OnUpdatedBatchAsync(entities), "OnUpdatedBatch");
             await InvokeSaveChangesAsync(false, AuditOperation.Update, entities);
             return totalAffected;
@@ -1154,7 +1154,7 @@ public class SqlSugarRepositoryBase<TEntity> : SimpleClient<TEntity>, ISqlSugarR
     /// <summary>
     /// 批量逐个更新实现（有版本号时使用）
     /// </summary>
-    private async Task<int> UpdateBatchWithVersionParallelAsync(List<TEntity> entities, int maxDegreeOfParallelism = 4)
+    private async Task<int> UpdateBatchWithVersionSequentialAsync(List<TEntity> entities, int maxDegreeOfParallelism = 4)
     {
         // 注意：SqlSugar 的事务需要顺序执行，并行执行可能会导致连接池竞争
         int totalAffected = 0;
